@@ -16,7 +16,7 @@ public sealed class VersionCommand : Command<VersionCommand.Settings>
 
         if (settings.Verbose)
         {
-            AnsiConsole.MarkupLine("  runtime: [grey].NET 8.0[/]");
+            AnsiConsole.MarkupLine("  runtime: [grey].NET 10.0[/]");
             AnsiConsole.MarkupLine("  framework: Spectre.Console.Cli");
         }
 

@@ -1,8 +1,5 @@
 namespace DalveNex.Interactive;
 
-/// <summary>菜单项定义。</summary>
-internal sealed record MenuOption<T>(T Value, string Title, string Description);
-
 /// <summary>
 /// 交互模式的菜单目录:一级分组「数据 (Data)」与「多语言 (L10N)」,二级菜单与命令一一对应。
 /// </summary>

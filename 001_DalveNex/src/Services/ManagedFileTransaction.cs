@@ -53,11 +53,11 @@ internal sealed class ManagedFileTransaction
                 ManagedFileScanner.Scan(
                     tree.StagedRoot,
                     tree.Extension,
-                    requireMetaLicense: true),
+                    requireRoot: true),
                 ManagedFileScanner.Scan(
                     tree.DestinationRoot,
                     tree.Extension,
-                    requireMetaLicense: false),
+                    requireRoot: false),
                 index))
             .ToArray();
         // This runs before any backup or copy, so a rejection leaves every file untouched.
@@ -249,7 +249,7 @@ internal sealed class ManagedFileTransaction
         foreach (var file in ManagedFileScanner.Scan(
                      snapshot.Tree.DestinationRoot,
                      snapshot.Tree.Extension,
-                     requireMetaLicense: false))
+                     requireRoot: false))
         {
             // Each delete is tried on its own, so one locked file does not stop the rest of the
             // rollback.
@@ -271,7 +271,7 @@ internal sealed class ManagedFileTransaction
             foreach (var file in ManagedFileScanner.Scan(
                          backup,
                          snapshot.Tree.Extension,
-                         requireMetaLicense: true))
+                         requireRoot: true))
             {
                 try
                 {

@@ -1,12 +1,8 @@
 using System.Text.Json;
 using ClosedXML.Excel;
-using DalveNex.Infrastructure;
-using DalveNex.Models;
 using Luban.Datas;
 using Luban.DataTarget;
-using Luban.DataVisitors;
 using Luban.Defs;
-using Luban.L10N;
 using Luban.RawDefs;
 using Luban.Schema;
 using Luban.TypeVisitors;
@@ -15,3 +11,8 @@ namespace DalveNex.Services;
 /// Record equality compares all three paths, so identical trees match by value.
 /// </summary>
 internal sealed record ManagedFileTree(string StagedRoot, string DestinationRoot, string Extension);
+
+/// <summary>
+/// A file found under a managed root; RelativePath uses '/' separators.
+/// </summary>
+internal sealed record ManagedFile(string FullPath, string RelativePath);

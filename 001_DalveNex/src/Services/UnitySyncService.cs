@@ -121,8 +121,8 @@ internal sealed class UnitySyncService : IUnitySyncService
             cancellationToken.ThrowIfCancellationRequested();
 
             _logger?.ScanningSource();
-            var codeFiles = ManagedFileScanner.Scan(sourceCodeRoot, ".cs", recursive: true);
-            var dataFiles = ManagedFileScanner.Scan(sourceDataRoot, ".memorypack", recursive: true);
+            var codeFiles = ManagedFileScanner.Scan(sourceCodeRoot, ".cs", requireRoot: true);
+            var dataFiles = ManagedFileScanner.Scan(sourceDataRoot, ".memorypack", requireRoot: true);
             RequireComplete(codeFiles, "C#");
             RequireComplete(dataFiles, "MemoryPack");
 

@@ -1,7 +1,6 @@
 using Luban.CodeTarget;
 using Luban.CSharp.CodeTarget;
 using Luban.CSharp.TemplateExtensions;
-using Luban.MemoryPack.Defs;
 using Luban.MemoryPack.Schema;
 using Luban.MemoryPack.TemplateExtensions;
 using Luban.Types;
