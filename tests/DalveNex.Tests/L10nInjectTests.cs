@@ -34,7 +34,10 @@ public sealed class L10nInjectTests
               "Translator": { "ApiKey": "k", "ApiEndpoint": "http://127.0.0.1:{{port}}/v1", "Model": "m" }
             """);
 
-        Assert.Equal(0, await Program.Main(["l10n-inject", "--config", config]));
+        var (code, output) = await ConsoleCapture.RunAsync(() => Program.Main(["l10n-inject", "--config", config]));
+
+        Assert.Equal(0, code);
+        Assert.Contains("translated 2, skipped 1, failed 0", output);
 
         var rows = LanguageWorkbook.Load(diff, Catalog).ToDictionary(row => row.Key);
         Assert.Equal(("日", "繁"), (rows["done"].Texts["ja"], rows["done"].Texts["zh_Hant"]));
@@ -50,7 +53,10 @@ public sealed class L10nInjectTests
         var diff = WriteDiff(("a", "甲", "", ""));
         var before = File.ReadAllBytes(diff);
 
-        Assert.Equal(1, await Program.Main(["l10n-inject", "--config", WriteConfig(translator)]));
+        var (code, output) = await ConsoleCapture.RunAsync(() => Program.Main(["l10n-inject", "--config", WriteConfig(translator)]));
+
+        Assert.Equal(1, code);
+        Assert.Contains("no usable 'L10n.Translator'", output);
         Assert.Equal(before, File.ReadAllBytes(diff));
     }
 
@@ -117,29 +123,17 @@ public sealed class L10nInjectTests
     public async Task MaxConcurrent_BoundsRequestsInFlight()
     {
         var catalog = new LanguageCatalog(Catalog.Languages
-            .Concat(["ko", "fr", "de"].Select(code => new LanguageEntry(code, code, LanguageRole.Translated))).ToList());
+            .Concat(new[] { "ko", "fr", "de" }.Select(code => new LanguageEntry(code, code, LanguageRole.Translated))).ToList());
         var diff = Path.Combine(_dir, "diff.xlsx");
         LanguageWorkbook.Save(diff, catalog, [new LanguageRow("a", "", new() { ["zh_Hans"] = "甲" })]);
-        int inFlight = 0, peak = 0;
-        var peakLock = new object();
-        var handler = new FakeTranslator((_, _) =>
-        {
-            var now = Interlocked.Increment(ref inFlight);
-            lock (peakLock)
-            {
-                peak = Math.Max(peak, now);
-            }
-            Thread.Sleep(100);
-            Interlocked.Decrement(ref inFlight);
-            return "{\"a\": \"x\"}";
-        });
+        var handler = new FakeTranslator((_, _) => "{\"a\": \"x\"}");
 
         var config = new TranslatorConfig("k", "http://127.0.0.1:1/v1", "m", MaxConcurrent: 2);
         var result = await new L10nInjectService(catalog, config, handler).InjectAsync(diff);
 
         Assert.Equal(1, result.TranslatedKeys);
         Assert.Equal(5, handler.Conversations.Count);
-        Assert.Equal(2, peak);
+        Assert.Equal(2, handler.Peak);
     }
 
     private static L10nInjectService Service(HttpMessageHandler handler, int rounds)
@@ -179,23 +173,31 @@ public sealed class L10nInjectTests
     }
 
     /// <summary>
-    /// Answers each chat completion with the text <c>answer(call number, messages)</c> gives, and keeps
-    /// every conversation it was sent.
+    /// Answers each chat completion, after a short wait, with the text <c>answer(call number, messages)</c>
+    /// gives; keeps every conversation it was sent and the most requests it saw at once.
     /// </summary>
     private sealed class FakeTranslator(Func<int, JsonArray, string> answer) : HttpMessageHandler
     {
+        private int _inFlight;
+
         public List<JsonArray> Conversations { get; } = [];
+
+        public int Peak { get; private set; }
 
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             var messages = JsonNode.Parse(await request.Content!.ReadAsStringAsync(cancellationToken))!["messages"]!.AsArray();
+            var now = Interlocked.Increment(ref _inFlight);
             int call;
             lock (Conversations)
             {
                 Conversations.Add(messages);
                 call = Conversations.Count;
+                Peak = Math.Max(Peak, now);
             }
-            var content = await Task.Run(() => answer(call, messages), cancellationToken);
+            await Task.Delay(50, cancellationToken);
+            Interlocked.Decrement(ref _inFlight);
+            var content = answer(call, messages);
             var body = new JsonObject
             {
                 ["choices"] = new JsonArray(new JsonObject { ["message"] = new JsonObject { ["role"] = "assistant", ["content"] = content } }),
