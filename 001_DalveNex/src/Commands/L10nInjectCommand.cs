@@ -54,7 +54,7 @@ public sealed class L10nInjectCommand : AsyncCommand<L10nInjectCommand.Settings>
                 throw new CliValidationException(
                     "dalvenex config has no usable 'L10n.Translator': ApiEndpoint, ApiKey and Model must all be set.");
             }
-            var diffPath = ResolvePath(settings.DiffPath, l10nDir, "diff.xlsx", "--diff");
+            var diffPath = L10nMergeCommand.ResolvePath(settings.DiffPath, l10nDir, "diff.xlsx", "--diff");
 
             var service = new L10nInjectService(catalog, translator);
             var result = await AnsiConsole.Progress()
@@ -74,23 +74,6 @@ public sealed class L10nInjectCommand : AsyncCommand<L10nInjectCommand.Settings>
                     $"[red]failed:[/] {Markup.Escape(failure.Key)} after {failure.Attempts} attempt(s): {Markup.Escape(failure.LastError)}");
             }
         });
-
-    /// <summary>
-    /// Either the override or L10nDir must be present; a blank override counts as absent.
-    /// </summary>
-    private static string ResolvePath(string? overridePath, string? l10nDir, string defaultName, string optionName)
-    {
-        if (!string.IsNullOrWhiteSpace(overridePath))
-        {
-            return Path.GetFullPath(overridePath);
-        }
-        if (l10nDir is null)
-        {
-            throw new CliValidationException(
-                $"dalvenex config has no 'L10n.L10nDir' and no {optionName} was given.");
-        }
-        return Path.Combine(l10nDir, defaultName);
-    }
 
     public sealed class Settings : GlobalSettings
     {
