@@ -15,7 +15,11 @@ public sealed class L10nCompareCommand : AsyncCommand<L10nCompareCommand.Setting
     private readonly Func<string?, (LanguageCatalog Catalog, string? L10nDir)> _factory;
 
     public L10nCompareCommand()
-        : this(configPath => L10nMergeCommand.LoadConfig(configPath, "l10n-compare"))
+        : this(configPath =>
+        {
+            var config = L10nMergeCommand.LoadConfig(configPath, "l10n-compare");
+            return (L10nMergeCommand.ResolveCatalog(config), config.L10n?.L10nDir);
+        })
     {
     }
 

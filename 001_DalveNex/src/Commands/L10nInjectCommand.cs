@@ -22,16 +22,7 @@ public sealed class L10nInjectCommand : AsyncCommand<L10nInjectCommand.Settings>
     public L10nInjectCommand()
         : this(configPath =>
         {
-            var loader = new CliConfigLoader(configPath ?? CliConfigLoader.GetDefaultPath());
-            var result = loader.EnsureTemplate();
-            if (result.TemplateCreated)
-            {
-                throw new CliConfigProvisionException(
-                    $"Created dalvenex config template at: {result.ConfigPath}\n" +
-                    "Please edit it: fill in 'workDir' and 'L10n.Translator' (ApiKey/ApiEndpoint/Model).\n" +
-                    "Then re-run: dalvenex l10n-inject");
-            }
-            var config = loader.Load();
+            var config = L10nMergeCommand.LoadConfig(configPath, "l10n-inject");
             return (L10nMergeCommand.ResolveCatalog(config), config.L10n?.L10nDir, config.L10n?.Translator);
         })
     {

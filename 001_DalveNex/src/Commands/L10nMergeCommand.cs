@@ -16,7 +16,11 @@ public sealed class L10nMergeCommand : AsyncCommand<L10nMergeCommand.Settings>
     private readonly Func<string?, (LanguageCatalog Catalog, string? L10nDir)> _factory;
 
     public L10nMergeCommand()
-        : this(configPath => LoadConfig(configPath, "l10n-merge"))
+        : this(configPath =>
+        {
+            var config = LoadConfig(configPath, "l10n-merge");
+            return (ResolveCatalog(config), config.L10n?.L10nDir);
+        })
     {
     }
 
@@ -48,7 +52,7 @@ public sealed class L10nMergeCommand : AsyncCommand<L10nMergeCommand.Settings>
     /// On first run a config template is written and the command stops with instructions instead of
     /// running on empty settings.
     /// </summary>
-    internal static (LanguageCatalog Catalog, string? L10nDir) LoadConfig(string? configPath, string commandName)
+    internal static CliConfig LoadConfig(string? configPath, string commandName)
     {
         var loader = new CliConfigLoader(configPath ?? CliConfigLoader.GetDefaultPath());
         var result = loader.EnsureTemplate();
@@ -59,8 +63,7 @@ public sealed class L10nMergeCommand : AsyncCommand<L10nMergeCommand.Settings>
                 "Please edit it: fill in 'workDir' and 'L10n.Translator' (ApiKey/ApiEndpoint/Model).\n" +
                 $"Then re-run: dalvenex {commandName}");
         }
-        var config = loader.Load();
-        return (ResolveCatalog(config), config.L10n?.L10nDir);
+        return loader.Load();
     }
 
     /// <summary>

@@ -16,6 +16,8 @@ namespace Luban.CSharp.CodeTarget;
 /// </summary>
 public abstract class CsharpCodeTargetBase : CodeTargetBase
 {
+    private readonly Dictionary<string, Template> _templates = new();
+
     public override List<OutputFile> Handle(GenerationContext ctx)
     {
         var files = new List<OutputFile>();
@@ -37,14 +39,7 @@ public abstract class CsharpCodeTargetBase : CodeTargetBase
 
     private OutputFile Render(string templateName, string fileName, string ns, params (string Name, object Value)[] vars)
     {
-        var dir = GetType().GetCustomAttribute<CodeTargetAttribute>().Name;
-        var path = Path.Combine(AppContext.BaseDirectory, "Templates", dir, templateName + ".sbn");
-        var template = Template.Parse(File.ReadAllText(path), path);
-        if (template.HasErrors)
-        {
-            throw new InvalidOperationException($"template '{path}': {string.Join("; ", template.Messages)}");
-        }
-
+        var template = LoadTemplate(templateName);
         var context = new TemplateContext();
         OnCreateTemplateContext(context);
         var globals = new ScriptObject { ["__namespace"] = ns };
@@ -55,5 +50,26 @@ public abstract class CsharpCodeTargetBase : CodeTargetBase
 
         context.PushGlobal(globals);
         return new OutputFile(fileName + ".cs", template.Render(context));
+    }
+
+    /// <summary>
+    /// Reads and parses each template once per target instance.
+    /// </summary>
+    private Template LoadTemplate(string templateName)
+    {
+        if (_templates.TryGetValue(templateName, out var cached))
+        {
+            return cached;
+        }
+
+        var dir = GetType().GetCustomAttribute<CodeTargetAttribute>().Name;
+        var path = Path.Combine(AppContext.BaseDirectory, "Templates", dir, templateName + ".sbn");
+        var template = Template.Parse(File.ReadAllText(path), path);
+        if (template.HasErrors)
+        {
+            throw new InvalidOperationException($"template '{path}': {string.Join("; ", template.Messages)}");
+        }
+
+        return _templates[templateName] = template;
     }
 }
