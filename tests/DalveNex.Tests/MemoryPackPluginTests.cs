@@ -77,13 +77,15 @@ public sealed class MemoryPackPluginTests
     public async Task NullableFields_WriteNullsAndValuesInNullableLayout()
     {
         var dir = NewDir();
-        GenWorkspace.Write(dir, """
+        GenWorkspace.Write(dir, Item + """
             <enum name="E"><var name="A"/><var name="B"/></enum><bean name="Sub"><var name="x" type="int"/></bean>
-            <bean name="N"><var name="id" type="int"/><var name="a" type="int?"/><var name="s" type="string?"/><var name="e" type="E?"/><var name="b" type="Sub?"/></bean>
+            <bean name="N"><var name="id" type="int"/><var name="a" type="int?#ref=TbItem"/><var name="s" type="string?"/><var name="e" type="E?"/><var name="b" type="Sub?"/></bean>
             <table name="TbN" value="N" input="n.json"/>
-            """, ("n.json", """[{"id":1},{"id":2,"a":3,"s":"t","e":"B","b":{"x":4}}]"""));
+            """, ("n.json", """[{"id":1},{"id":2,"a":3,"s":"t","e":"B","b":{"x":4}}]"""), ("item.json", """[{"id":3,"v":0}]"""));
 
         await GenWorkspace.RunAsync(dir);
+
+        Assert.Contains("a_Ref = a is null ? null : tbItem.GetOrDefault((int)a);", File.ReadAllText(Path.Combine(dir, "out", "code", "N.cs")));
 
         var rows = MemoryPackSerializer.Deserialize<Dictionary<int, MpNullable>>(GenWorkspace.Data(dir, "tbn"))!;
         Assert.Equal((null, null, null, null), (rows[1].a, rows[1].s, rows[1].e, rows[1].b?.x));

@@ -106,7 +106,7 @@ internal sealed class InteractiveMode
         CliConfigProvisionResult provision = _ensureTemplate(path);
         if (provision.TemplateCreated)
         {
-            _console.MarkupLine($"[yellow]已生成配置模板:[/] [bold]{provision.ConfigPath}[/]\n请编辑后重新运行。");
+            _console.MarkupLine($"[yellow]已生成配置模板:[/] [bold]{Markup.Escape(provision.ConfigPath)}[/]\n请编辑后重新运行。");
             return 0;
         }
 
