@@ -49,7 +49,8 @@ public sealed partial class GenItem
 
 /// <summary>
 /// A Luban workspace in a folder: luban.conf with one client target (groups ["c"]), one schema
-/// module and JSON data files; RunAsync runs it as <c>gen</c> does, into out/code and out/data.
+/// module in Defines/schema.xml and JSON data files; RunAsync runs it as <c>gen</c> does, into
+/// out/code and out/data.
 /// </summary>
 internal static class GenWorkspace
 {
@@ -57,10 +58,11 @@ internal static class GenWorkspace
     {
         Directory.CreateDirectory(Path.Combine(dir, "Datas"));
         File.WriteAllText(Path.Combine(dir, "luban.conf"), """
-            { "groups": [{ "names": ["c"], "default": true }], "schemaFiles": [{ "fileName": "schema.xml", "type": "" }], "dataDir": "Datas",
+            { "groups": [{ "names": ["c"], "default": true }], "schemaFiles": [{ "fileName": "Defines", "type": "" }], "dataDir": "Datas",
               "targets": [{ "name": "client", "manager": "Tables", "groups": ["c"], "topModule": "" }], "xargs": [] }
             """);
-        File.WriteAllText(Path.Combine(dir, "schema.xml"), $"<module name=\"\">{schema}</module>");
+        Directory.CreateDirectory(Path.Combine(dir, "Defines"));
+        File.WriteAllText(Path.Combine(dir, "Defines", "schema.xml"), $"<module name=\"\">{schema}</module>");
         foreach (var (file, json) in data)
         {
             File.WriteAllText(Path.Combine(dir, "Datas", file), json);

@@ -92,6 +92,23 @@ public sealed class MemoryPackPluginTests
         Assert.Equal((3, "t", MpEnum.B, 4), (rows[2].a, rows[2].s, rows[2].e, rows[2].b?.x));
     }
 
+    [Fact]
+    public async Task Refs_ToSameNamedTablesInTwoModules_GetDistinctParameters()
+    {
+        var dir = NewDir();
+        GenWorkspace.Write(dir, """<bean name="R"><var name="id" type="int"/><var name="x" type="int#ref=a.TbItem"/><var name="y" type="int#ref=b.TbItem"/></bean>""", ("item.json", "[]"));
+        foreach (var module in new[] { "a", "b" })
+        {
+            File.WriteAllText(Path.Combine(dir, "Defines", module + ".xml"), $"<module name=\"{module}\">{Item}</module>");
+        }
+
+        await GenWorkspace.RunAsync(dir);
+
+        var code = File.ReadAllText(Path.Combine(dir, "out", "code", "R.cs"));
+        Assert.Contains("ResolveRef(a.TbItem a_TbItem, b.TbItem b_TbItem)", code);
+        Assert.Contains("y_Ref = b_TbItem.GetOrDefault(y);", code);
+    }
+
     [Theory]
     [InlineData("""<bean name="H"><var name="s" type="S"/></bean><table name="TbH" value="H" mode="list" input="d.json"/><bean name="S"/><bean name="C" parent="S"/>""",
         """[{"s":{"$type":"H"}}]""", "bean mismatch at TbH -> H -> s: 'H' is not assignable to 'S'")]

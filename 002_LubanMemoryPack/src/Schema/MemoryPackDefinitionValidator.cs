@@ -124,7 +124,7 @@ internal static class MemoryPackDefinitionValidator
     private static DefBean BeanIfRefCapable(TBean bean)
     {
         // Beans with type mappers or value_type are left out of the nested-ref check.
-        return bean.DefBean.TypeMappers != null || bean.DefBean.IsValueType ? null : bean.DefBean;
+        return bean.DefBean.TypeMappers is { Count: > 0 } || bean.DefBean.IsValueType ? null : bean.DefBean;
     }
 
     private static void ValidateTable(DefTable table)

@@ -42,8 +42,9 @@ public sealed class MemoryPackTemplateExtension : ScriptObject
     }
 
     /// <summary>
-    /// Null and empty input come back unchanged; "ItemTable" becomes "itemTable", which serves as
-    /// each referenced table's parameter name.
+    /// Null and empty input come back unchanged; "ItemTable" becomes "itemTable". Applied to a
+    /// referenced table's full name with '.' as '_' ("a.ItemTable" becomes "a_ItemTable"), it gives
+    /// the table's parameter name, so tables sharing a name in different modules stay apart.
     /// </summary>
     public static string MemoryPackLowerFirst(string value)
     {
@@ -137,7 +138,7 @@ public sealed class MemoryPackTemplateExtension : ScriptObject
                 continue;
             }
 
-            result.Add(new RefTableInfo(refTable.Name, refTable.FullNameWithTopModule, MemoryPackLowerFirst(refTable.Name)));
+            result.Add(new RefTableInfo(refTable.Name, refTable.FullNameWithTopModule, MemoryPackLowerFirst(refTable.FullName.Replace('.', '_'))));
         }
 
         result.Sort((a, b) => string.CompareOrdinal(a.FullNameWithTopModule, b.FullNameWithTopModule));
